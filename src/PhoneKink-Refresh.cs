@@ -34,10 +34,10 @@ sealed class RecoveryForm : Form
         Font = new System.Drawing.Font("Segoe UI", 10f);
         // A missing resource fails construction loudly rather than showing a window without its
         // icon.
-        using (var icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("PhoneKink.PhoneKink.ico"))
+        using (var iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PhoneKink.PhoneKink.ico"))
         {
-            if (icon == null) { throw new InvalidOperationException("PhoneKink's embedded icon is missing."); }
-            Icon = new System.Drawing.Icon(icon, 32, 32);
+            if (iconStream == null) { throw new InvalidOperationException("PhoneKink's embedded icon is missing."); }
+            Icon = new System.Drawing.Icon(iconStream, 32, 32);
         }
         using (var logoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PhoneKink.logo.png"))
         {
