@@ -108,17 +108,17 @@ sealed class RecoveryForm : Form
             {
                 foreach (string target in Targets)
                 {
-                    foreach (var visible in Process.GetProcessesByName(target))
+                    foreach (var process in Process.GetProcessesByName(target))
                     {
                         try
                         {
                             // Only processes in this user's session are stopped; other sessions'
                             // instances are skipped and released at once.
-                            if (visible.SessionId != session) { visible.Dispose(); continue; }
-                            visible.Kill(); stopped.Add(visible); log.AppendLine("Restart requested: " + target);
+                            if (process.SessionId != session) { process.Dispose(); continue; }
+                            process.Kill(); stopped.Add(process); log.AppendLine("Restart requested: " + target);
                         }
-                        catch (InvalidOperationException) { visible.Dispose(); }
-                        catch { visible.Dispose(); throw; }
+                        catch (InvalidOperationException) { process.Dispose(); }
+                        catch { process.Dispose(); throw; }
                     }
                 }
                 // Every killed process must be gone before relaunch, or the new instance could
